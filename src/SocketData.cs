@@ -144,7 +144,7 @@ namespace IpSocket
                 /* read from steam */
                 NetworkStream stream = socket.GetStream();
                 byte[] read_buffer = new byte[byte.MaxValue];
-                int len = stream.Read(read_buffer, 0, read_buffer.Length);
+                int len = stream.Read(read_buffer, 0, IndexOf[content]);
 
                 /* head */
                 int HEAD = 0;

@@ -45,6 +45,7 @@ namespace IpSocket
                 #region Configuration
                 /* set socket connection always-on
                  * */
+                if (OperatingSystem.IsWindows())
                 Client.IOControl(
                     IOControlCode.KeepAliveValues,
                     KeepAliveValue(1, 1000, 1000),
@@ -668,11 +669,11 @@ namespace IpSocket
             return Ethernet.ToArray();
         }
 
-        public static IPAddress GetInternetIP()
+        public static IPAddress GetInternetIP(string host = "8.8.8.8")
         {
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
             {
-                socket.Connect("8.8.8.8", 65530);
+                socket.Connect(host, 65530);
                 var localep = (IPEndPoint)socket.LocalEndPoint;
                 return localep.Address;
             }

@@ -164,10 +164,6 @@ namespace IpSocket
                 var ct = new CancellationToken();
                 while (Socket.State == WebSocketState.Open)
                 {
-                    // The loop condition already requires Open, so this check can only matter if
-                    // the state changes between the two reads.
-                    if (Socket.State == WebSocketState.CloseReceived)
-                        break;
                     int count = 0;
                     try
                     {
@@ -181,17 +177,17 @@ namespace IpSocket
                     }
                     catch (AggregateException aex)
                     {
-                        // Receive failures surface wrapped in AggregateException because of Wait,
-                        // and their text is raised through NewServerMessage rather than
-                        // CatchNewException.
-                        NewServerMessage?.Invoke(aex.Message);
+                        // Receive failures surface wrapped in AggregateException because of Wait.
+                        CatchNewException?.Invoke(aex, MethodInfo.GetCurrentMethod());
                     }
                     catch (Exception ex)
                     {
                         CatchNewException?.Invoke(ex, MethodInfo.GetCurrentMethod());
                     }
-                    // When the receive threw, count stays 0, so an empty string is still raised as
-                    // a message after the error.
+                    // A Close frame or a failed receive leaves the socket no longer Open: no
+                    // message was received, so the loop ends.
+                    if (Socket.State != WebSocketState.Open)
+                        break;
                     string message = Encoding.Default.GetString(buffer.Array, 0, count);
                     NewServerMessage?.Invoke(message);
                 }
