@@ -175,11 +175,6 @@ namespace IpSocket
                         var res = Socket.ReceiveAsync(buffer, ct); res.Wait(ct);
                         count = res.Result.Count;
                     }
-                    catch (AggregateException aex)
-                    {
-                        // Receive failures surface wrapped in AggregateException because of Wait.
-                        CatchNewException?.Invoke(aex, MethodInfo.GetCurrentMethod());
-                    }
                     catch (Exception ex)
                     {
                         CatchNewException?.Invoke(ex, MethodInfo.GetCurrentMethod());
