@@ -53,7 +53,8 @@ namespace IpSocket
         {
             get
             {
-                var hash_content = HashType.ComputeHash(content);
+                byte[] hash_content;
+                lock (HashType) hash_content = HashType.ComputeHash(content);
                 var ValidHash = Hash.SequenceEqual(hash_content);
                 var valid_size = Content.Count == Size;
                 return valid_size && ValidHash;
@@ -120,7 +121,7 @@ namespace IpSocket
                     foreach (byte[] item in Headers)
                         head += (byte)item.Length;
                     Size = data.Length;
-                    Hash = HashType.ComputeHash(data);
+                    lock (HashType) Hash = HashType.ComputeHash(data);
                     Content = new List<byte>(data);
                 }
             }
@@ -144,7 +145,10 @@ namespace IpSocket
                 /* read from steam */
                 NetworkStream stream = socket.GetStream();
                 byte[] read_buffer = new byte[byte.MaxValue];
-                int len = stream.Read(read_buffer, 0, IndexOf[content]);
+                /* the header can come in several reads */
+                int len = 0, got;
+                while (len < IndexOf[content] && (got = stream.Read(read_buffer, len, IndexOf[content] - len)) > 0)
+                    len += got;
 
                 /* head */
                 int HEAD = 0;
@@ -228,6 +232,7 @@ namespace IpSocket
                  * Header length indexer
                  * =================*/
                 /* Header & Index */
+                Headers = new List<byte[]>();
                 Headers.Add(size);
                 Headers.Add(hash);
                 IndexOf = new Dictionary<byte[], int>();

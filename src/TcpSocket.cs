@@ -24,6 +24,8 @@ namespace IpSocket
         #endregion
 
         private Queue<string> MessageQueue = new Queue<string>();
+        /* held by SendSync while it waits for its reply, so Listen does not read it */
+        private object ReadLock = new object();
 
         public TcpSocket()
         {
@@ -42,6 +44,14 @@ namespace IpSocket
                     LocalServerIP = new IPEndPoint(EthernetIP[0], DefaultServerPort);
                 #endregion
 
+                #region Server variable
+                ClientList = new List<TcpClient>();
+                EndPointOf = new Dictionary<TcpClient, IpEndPoint>();
+                #endregion
+
+                var sdata = new SocketData(new byte[0]);
+                SocketData.CatchNewException += CatchException;
+
                 #region Configuration
                 /* set socket connection always-on
                  * */
@@ -53,14 +63,6 @@ namespace IpSocket
 
                 Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 #endregion
-
-                #region Server variable
-                ClientList = new List<TcpClient>();
-                EndPointOf = new Dictionary<TcpClient, IpEndPoint>();
-                #endregion
-
-                var sdata = new SocketData(new byte[0]);
-                SocketData.CatchNewException += CatchException;
             }
             catch (Exception ex)
             {
@@ -135,6 +137,13 @@ namespace IpSocket
             }
         }
 
+        /* stop hearing the static framing errors once this socket is closed */
+        protected override void Dispose(bool disposing)
+        {
+            SocketData.CatchNewException -= CatchException;
+            base.Dispose(disposing);
+        }
+
         /* KeepAliveValue
          * http://stackoverflow.com/a/17544792 */
         /// <summary>
@@ -200,17 +209,20 @@ namespace IpSocket
                 {
                     task = new Task(() =>
                     {
-                        /* get server reply within msec
-                         * remove invalid bytes then send message
-                         * */
-                        var stream = GetStream();
-                        Clear(stream);
+                        lock (ReadLock)
+                        {
+                            /* get server reply within msec
+                             * remove invalid bytes then send message
+                             * */
+                            var stream = GetStream();
+                            Clear(stream);
 
-                        Send(message);
+                            Send(message);
 
-                        var receive = new SocketMessage().Read(this);
-                        if (!(receive.IsEmpty))
-                            reply = receive.Text;
+                            var receive = new SocketMessage().Read(this);
+                            if (!(receive.IsEmpty))
+                                reply = receive.Text;
+                        }
                     });
                     task.Start();
                     time_out = task.Wait(msecTimeout);
@@ -265,9 +277,15 @@ namespace IpSocket
                          * */
                         if (Available > 0)
                         {
-                            /* read bytes
+                            /* read bytes, unless a SendSync took them
                              * */
-                            var message = new SocketMessage().Read(this);
+                            SocketMessage message;
+                            lock (ReadLock)
+                            {
+                                if (Available == 0)
+                                    continue;
+                                message = new SocketMessage().Read(this);
+                            }
 
                             /* invalid data
                              * */
@@ -419,11 +437,12 @@ namespace IpSocket
                 LocalServerRunning = false;
                 tcpListener.Stop();
 
-                foreach (var client in ClientList.ToArray())
-                {
-                    ClientList.Remove(client);
-                    client.Close();
-                }
+                lock (ClientList)
+                    foreach (var client in ClientList.ToArray())
+                    {
+                        ClientList.Remove(client);
+                        client.Close();
+                    }
             }
             catch (Exception er)
             {
@@ -461,7 +480,9 @@ namespace IpSocket
             {
                 /* try find client by ip address
                  * */
-                var client = ClientList.Find(x => (GetIP(x) == ip));
+                TcpClient client;
+                lock (ClientList)
+                    client = ClientList.Find(x => (GetIP(x) == ip));
                 if (client == null)
                     return false;
 
@@ -486,7 +507,9 @@ namespace IpSocket
             {
                 /* try find client by ip address
                  * */
-                var client = ClientList.Find(x => (GetIP(x) == ip && GetPort(x) == port));
+                TcpClient client;
+                lock (ClientList)
+                    client = ClientList.Find(x => (GetIP(x) == ip && GetPort(x) == port));
                 if (client == null)
                     return false;
 
@@ -507,8 +530,9 @@ namespace IpSocket
         /// <returns>Port number of remote endpoint</returns>
         public int GetPort(TcpClient client)
         {
-            if (EndPointOf.ContainsKey(client))
-                return EndPointOf[client].Port;
+            lock (ClientList)
+                if (EndPointOf.ContainsKey(client))
+                    return EndPointOf[client].Port;
             return -1;
         }
 
@@ -518,8 +542,9 @@ namespace IpSocket
         /// <returns>IP Address of remote endpoint</returns>
         public string GetIP(TcpClient client)
         {
-            if (EndPointOf.ContainsKey(client))
-                return EndPointOf[client].IP;
+            lock (ClientList)
+                if (EndPointOf.ContainsKey(client))
+                    return EndPointOf[client].IP;
             return "";
         }
 
@@ -532,8 +557,11 @@ namespace IpSocket
                     /* When new client join , create a new thread to listen new client
                      * */
                     var client = tcpListener.AcceptTcpClient();         // client join
-                    ClientList.Add(client);                             // add client to list
-                    EndPointOf.Add(client, new IpEndPoint(client.Client.RemoteEndPoint));
+                    lock (ClientList)
+                    {
+                        ClientList.Add(client);                         // add client to list
+                        EndPointOf.Add(client, new IpEndPoint(client.Client.RemoteEndPoint));
+                    }
                     NewClientConnected?.Invoke(client, DateTime.Now.ToString());
 
                     var thdSignal = new Thread(ListenClient);           // for client listen thread
@@ -607,8 +635,11 @@ namespace IpSocket
                 /* if connection disconnected , close connect
                  * */
                 ClientDisconnected?.Invoke(client, DateTime.Now.ToString());
-                ClientList.Remove(client);
-                EndPointOf.Remove(client);
+                lock (ClientList)
+                {
+                    ClientList.Remove(client);
+                    EndPointOf.Remove(client);
+                }
                 client.Close();
             }
             catch (Exception ex)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
@@ -61,9 +62,8 @@ namespace IpSocket
         {
             try
             {
-                // UriBuilder fills in a scheme when the string has none, so a bare host still
-                // gives a usable Uri.
-                var u = new UriBuilder(uri).Uri;
+                // A string with no scheme, for example 127.0.0.1:2222, is taken as a ws address.
+                var u = new UriBuilder(uri.Contains("://") ? uri : "ws://" + uri).Uri;
                 return Connect(u);
             }
             catch (Exception ex)
@@ -111,9 +111,11 @@ namespace IpSocket
                 // connected only once.
                 Socket = new ClientWebSocket();
                 // Wait returns false when the timeout elapses first, for example after 3000 ms by
-                // default; the connect task is not cancelled and may still complete later on the
-                // socket.
+                // default; the socket is then aborted, so a connect that completes later leaves
+                // no connection open.
                 success = Socket.ConnectAsync(uri, CancellationToken.None).Wait(msecTimeout);
+                if (!success)
+                    Socket.Abort();
             }
             catch (Exception ex)
             {
@@ -161,19 +163,20 @@ namespace IpSocket
             try
             {
                 var buffer = new ArraySegment<byte>(new byte[65535]);
+                var received = new MemoryStream();
                 var ct = new CancellationToken();
                 while (Socket.State == WebSocketState.Open)
                 {
-                    int count = 0;
                     try
                     {
                         // Blocks this background thread until a frame arrives; the token is never
                         // cancelled, so the wait ends only when a frame comes in or the receive
-                        // fails. Only the count of the latest receive is used, so a message larger
-                        // than the 65535-byte buffer arrives as several separate NewServerMessage
-                        // calls.
+                        // fails. The frames are gathered until the end of the message, so a message
+                        // larger than the 65535-byte buffer arrives as one NewServerMessage call.
                         var res = Socket.ReceiveAsync(buffer, ct); res.Wait(ct);
-                        count = res.Result.Count;
+                        received.Write(buffer.Array, 0, res.Result.Count);
+                        if (!res.Result.EndOfMessage)
+                            continue;
                     }
                     catch (Exception ex)
                     {
@@ -183,7 +186,8 @@ namespace IpSocket
                     // message was received, so the loop ends.
                     if (Socket.State != WebSocketState.Open)
                         break;
-                    string message = Encoding.Default.GetString(buffer.Array, 0, count);
+                    string message = Encoding.Default.GetString(received.ToArray());
+                    received.SetLength(0);
                     NewServerMessage?.Invoke(message);
                 }
                 // Reached once the socket leaves the Open state; Disconnected is raised once per

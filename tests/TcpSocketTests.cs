@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace IpSocket.Tests
@@ -120,7 +121,7 @@ namespace IpSocket.Tests
             int silentPort = FreePort();
             var silent = new TcpSocket();
             silent.ServerRun(Host, silentPort);
-            TcpSocket socket = new TcpSocket(), waiting = new TcpSocket();
+            TcpSocket socket = new TcpSocket(), waiting = new TcpSocket(), both = new TcpSocket();
             var invalid = new BlockingCollection<string>();
             socket.InvalidServerData += invalid.Add;
             waiting.InvalidServerData += invalid.Add;
@@ -135,6 +136,15 @@ namespace IpSocket.Tests
                 Assert.Equal("echo again", socket.SendSync("again"));
                 Assert.EndsWith("73 74 61 6C 65", Next(invalid));
 
+                /* after Connect, the listen thread leaves the reply to SendSync, then reads on */
+                var longText = new string('x', 8000000);
+                var toBoth = new BlockingCollection<string>();
+                both.NewServerMessage += toBoth.Add;
+                Assert.True(both.Connect(Host, port));
+                Assert.Equal("echo " + longText, both.SendSync(longText, 5000));
+                Assert.True(server.ServerSend(Host, LocalPort(both), "later"));
+                Assert.Equal("later", Next(toBoth));
+
                 Assert.True(waiting.ConnectSync(Host, silentPort));
                 Assert.Equal("", waiting.SendSync("hi", 300));
                 Assert.Contains("Time Out", Next(invalid));
@@ -143,6 +153,7 @@ namespace IpSocket.Tests
             {
                 socket.Close();
                 waiting.Close();
+                both.Close();
                 server.ServerStop();
                 silent.ServerStop();
             }
@@ -171,6 +182,19 @@ namespace IpSocket.Tests
                 leaving.Disconnect();
                 Assert.Same(leavingOnServer, Next(left));
                 Next(leavingErrors);
+
+                /* clients join and leave while sends look them up */
+                var failedSends = new BlockingCollection<string>();
+                server.CatchNewException += (ex, method, args) => { if (method.Name == "ServerSend") failedSends.Add(ex.Message); };
+                var done = new CancellationTokenSource();
+                var lookups = Task.Factory.StartNew(() => { while (!done.IsCancellationRequested) server.ServerSend(Host, 1, "lost"); }, TaskCreationOptions.LongRunning);
+                for (int i = 0; i < 100; i++)
+                    using (var passing = new TcpSocket())
+                        passing.Connect(Host, port);
+                Assert.True(SpinWait.SpinUntil(() => server.ClientList.Count == 1, 5000));
+                done.Cancel();
+                Assert.True(lookups.Wait(5000));
+                Assert.Empty(failedSends);
 
                 server.ServerStop();
                 Next(stayingErrors);

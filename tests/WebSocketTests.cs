@@ -11,7 +11,7 @@ namespace IpSocket.Tests
 {
     public class WebSocketTests
     {
-        /* HttpListener server: echoes the given number of text frames, then closes */
+        /* HttpListener server: echoes the given number of text frames, each as two fragments, then closes */
         static Task EchoThenClose(HttpListener listener, int frames) => Task.Run(async () =>
         {
             var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
@@ -19,7 +19,8 @@ namespace IpSocket.Tests
             for (int i = 0; i < frames; i++)
             {
                 var received = await socket.ReceiveAsync(buffer, CancellationToken.None);
-                await socket.SendAsync(new ArraySegment<byte>(buffer, 0, received.Count), WebSocketMessageType.Text, true, CancellationToken.None);
+                await socket.SendAsync(new ArraySegment<byte>(buffer, 0, 1), WebSocketMessageType.Text, false, CancellationToken.None);
+                await socket.SendAsync(new ArraySegment<byte>(buffer, 1, received.Count - 1), WebSocketMessageType.Text, true, CancellationToken.None);
             }
             await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
         });
