@@ -146,9 +146,7 @@ namespace IpSocket
                 NetworkStream stream = socket.GetStream();
                 byte[] read_buffer = new byte[byte.MaxValue];
                 /* the header can come in several reads */
-                int len = 0, got;
-                while (len < IndexOf[content] && (got = stream.Read(read_buffer, len, IndexOf[content] - len)) > 0)
-                    len += got;
+                int len = stream.ReadAtLeast(read_buffer.AsSpan(0, IndexOf[content]), IndexOf[content], false);
 
                 /* head */
                 int HEAD = 0;
