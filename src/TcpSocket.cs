@@ -101,16 +101,16 @@ namespace IpSocket
         }
         public bool Connect(string host, int port, int msecTimeout)
         {
-            var time_out = false;
+            var connected = false;
             try
             {
                 /* try connect in msec seconds
                  * */
                 var result = BeginConnect(host, port, null, null);
-                time_out = result.AsyncWaitHandle.WaitOne(msecTimeout);
-                time_out &= Connected;
+                connected = result.AsyncWaitHandle.WaitOne(msecTimeout);
+                connected &= Connected;
 
-                if (time_out)
+                if (connected)
                 {
                     /* Connected => listen server */
                     ListenThread = new Thread(Listen);
@@ -122,7 +122,7 @@ namespace IpSocket
                 CatchException(ex, MethodBase.GetCurrentMethod(), new object[] { host, port, msecTimeout });
             }
 
-            return time_out;
+            return connected;
         }
 
         public void Disconnect(bool reuse = true)
@@ -201,7 +201,7 @@ namespace IpSocket
         {
             var reply = "";
             Task task;
-            bool time_out;
+            bool finished;
 
             try
             {
@@ -225,9 +225,9 @@ namespace IpSocket
                         }
                     });
                     task.Start();
-                    time_out = task.Wait(msecTimeout);
+                    finished = task.Wait(msecTimeout);
 
-                    if (!time_out)
+                    if (!finished)
                         InvalidServerData?.Invoke("Sync Socket Reply Time Out.\r\nMessage Send = " + message);
                 }
             }
