@@ -49,7 +49,6 @@ namespace IpSocket
                 EndPointOf = new Dictionary<TcpClient, IpEndPoint>();
                 #endregion
 
-                var sdata = new SocketData(new byte[0]);
                 SocketData.CatchNewException += CatchException;
 
                 #region Configuration
@@ -475,7 +474,6 @@ namespace IpSocket
         /// <returns>return find specific client in client list</returns>
         public bool ServerSend(String ip, string message)
         {
-            var ret = false;
             try
             {
                 /* try find client by ip address
@@ -494,7 +492,7 @@ namespace IpSocket
             {
                 CatchException(ex, MethodBase.GetCurrentMethod(), new object[] { ip, message });
             }
-            return ret;
+            return false;
         }
 
         /// <summary>
@@ -502,7 +500,6 @@ namespace IpSocket
         /// </summary>
         public bool ServerSend(string ip, int port, string message)
         {
-            var ret = false;
             try
             {
                 /* try find client by ip address
@@ -521,7 +518,7 @@ namespace IpSocket
             {
                 CatchException(ex, MethodBase.GetCurrentMethod(), new object[] { ip, port, message });
             }
-            return ret;
+            return false;
         }
 
         /// <summary>
@@ -622,9 +619,8 @@ namespace IpSocket
                             }
                         }
                     }
-                    catch (SocketException exso)
+                    catch (SocketException)
                     {
-                        exso.GetType();
                     }
                     catch (Exception ex)
                     {
