@@ -149,26 +149,26 @@ namespace IpSocket
                 int len = stream.ReadAtLeast(read_buffer.AsSpan(0, IndexOf[content]), IndexOf[content], false);
 
                 /* head */
-                int HEAD = 0;
-                head = read_buffer[HEAD++];
+                int index = 0;
+                head = read_buffer[index++];
 
                 /* headers */
                 for (int i = 0; i < Headers.Count; i++)
                 {
                     var h = Headers[i];
-                    Array.Copy(read_buffer, HEAD, h, 0, h.Length);
-                    HEAD += h.Length;
+                    Array.Copy(read_buffer, index, h, 0, h.Length);
+                    index += h.Length;
                 }
 
                 /* content */
-                HEAD = head;
+                index = head;
                 int length = Size;
                 if (len >= (long)head + length)
                 {
                     /* - read steam all in buffer,make sure
                      */
                     content = new byte[length];
-                    Array.Copy(read_buffer, HEAD, content, 0, length);
+                    Array.Copy(read_buffer, index, content, 0, length);
 
                     /* - read over a socket message
                      */
@@ -188,7 +188,7 @@ namespace IpSocket
                     int readed = len - head;
                     var received = new MemoryStream();
 
-                    received.Write(read_buffer, HEAD, readed);
+                    received.Write(read_buffer, index, readed);
                     read_buffer = new byte[Math.Max(1, Math.Min(length - readed, socket.ReceiveBufferSize))];
                     while (readed < length)
                     {

@@ -676,7 +676,7 @@ namespace IpSocket
         #region IP address function
         public static IPAddress[] GetInterfaceIP(NetworkInterfaceType type = NetworkInterfaceType.Ethernet)
         {
-            var Ethernet = new List<IPAddress>();
+            var addresses = new List<IPAddress>();
             NetworkInterface[] fNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface ni in fNetworkInterfaces)
             {
@@ -688,12 +688,12 @@ namespace IpSocket
                         foreach (UnicastIPAddressInformation ip in adapterProperties.UnicastAddresses)
                         {
                             if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
-                                Ethernet.Add(ip.Address);
+                                addresses.Add(ip.Address);
                         }
                     }
                 }
             }
-            return Ethernet.ToArray();
+            return addresses.ToArray();
         }
 
         public static IPAddress GetInternetIP(string host = "8.8.8.8")
