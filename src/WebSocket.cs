@@ -146,10 +146,10 @@ namespace IpSocket
             {
                 // Encoding.Default is used on both send and receive, so the peer must use the same
                 // encoding for text to round-trip.
-                var q = new ArraySegment<byte>(Encoding.Default.GetBytes(message));
+                var segment = new ArraySegment<byte>(Encoding.Default.GetBytes(message));
                 // Returns the pending send task; the caller awaits it. Null is returned when the
                 // call threw, including before any Connect when Socket is still null.
-                result = Socket.SendAsync(q, WebSocketMessageType.Text, true, CancellationToken.None);
+                result = Socket.SendAsync(segment, WebSocketMessageType.Text, true, CancellationToken.None);
             }
             catch (Exception ex)
             {
